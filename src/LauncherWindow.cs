@@ -111,6 +111,10 @@ namespace ForeverLauncher {
             playButton.Click += delegate { Play(); };
             folderButton.Click += delegate { PickFolder(); };
             Patcher.RemoveFog = Settings.LoadRemoveFog();
+            noFogBox = Find<CheckBox>("NoFogBox");
+            noFogBox.IsChecked = Patcher.RemoveFog;
+            noFogBox.Click += delegate { Patcher.RemoveFog = noFogBox.IsChecked == true; Settings.SaveRemoveFog(Patcher.RemoveFog); };
+            Find<Button>("LangButton").Click += delegate { ShowLanguageMenu(); };
             logButton.Click += delegate { OpenLog(); };
             updateLink.Click += delegate {
                 // Installs in place only when a release is pending and the install folder is
@@ -128,6 +132,7 @@ namespace ForeverLauncher {
             Window.Closed += delegate { Shutdown(); };
 
             PulseHalo();
+            DrawStars();
             LoadServers();
             ApplyLanguage();
             // A saved folder wins over autodetection. save is false so a detected folder is not
@@ -267,6 +272,7 @@ namespace ForeverLauncher {
             RenderLauncherUpdate();
             playButton.Content = Localization.Get(gameRunning ? "ui.playanother" : "ui.play");
             folderButton.Content = Localization.Get(gameDir == null ? "ui.pickfolder" : "ui.changefolder");
+            UpdateFogControl();
             // Only touched while the placeholder is still in the tree, because news cards replace
             // it.
             if (newsPlaceholder.Parent != null) newsPlaceholder.Text = Localization.Get(lastStatus == null ? "ui.loading" : "ui.newsfail");
@@ -621,6 +627,7 @@ namespace ForeverLauncher {
             folderText.Text = dir ?? "";
             folderText.ToolTip = dir;
             folderButton.Content = Localization.Get(dir == null ? "ui.pickfolder" : "ui.changefolder");
+            UpdateFogControl();
             versionText.Text = string.IsNullOrEmpty(build) ? "WoW version unavailable" : "WoW " + build;
             if (problem != null) {
                 Step(problem);
