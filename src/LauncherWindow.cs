@@ -250,6 +250,7 @@ namespace ForeverLauncher {
                 item.Click += delegate { SetLanguage(code); };
                 menu.Items.Add(item);
             }
+            menu.PlacementTarget = Find<Button>("LangButton");
             menu.Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom;
             menu.IsOpen = true;
         }

@@ -78,7 +78,9 @@ namespace ForeverLauncher.Tests
 
         public WebRequest Create(Uri uri)
         {
-            return WebRequest.CreateDefault(new Uri("http://127.0.0.1:" + port + uri.PathAndQuery));
+            WebRequest request = WebRequest.CreateDefault(new Uri("http://127.0.0.1:" + port + uri.PathAndQuery));
+            request.Proxy = null;
+            return request;
         }
 
         public void Dispose() { listener.Close(); }
