@@ -470,7 +470,7 @@ namespace ForeverLauncher
                 foreach (object o in List(root, "clientBuilds"))
                 {
                     string b = o as string;
-                    if (b != null && System.Text.RegularExpressions.Regex.IsMatch(b, @"^1\.60\.\d+\.\d{5}$"))
+                    if (b != null && System.Text.RegularExpressions.Regex.IsMatch(b, Patcher.ClientLine))
                         s.ClientBuilds.Add(b);
                 }
                 // FeedVersions is replaced only when at least one build passed the pattern. A feed

@@ -24,7 +24,8 @@ namespace ForeverLauncher
         /// <summary>Client builds the status feed announces; replaced by StatusClient.</summary>
         public static string[] FeedVersions = new string[0];
 
-        const string ClientLine = @"^1\.60\.\d+\.\d{5}$";
+        /// <summary>The client line the launcher patches; the feed's clientBuilds are filtered by it too.</summary>
+        internal const string ClientLine = @"^1\.60\.\d+\.\d{5}$";
         const string ConfigName = "ForeverLauncher.wtf";
         const string FogLine = "SET volumeFog \"0\"";
         const int Groups = 12, RecordSize = 36, KeySize = 32, TableSize = Groups * RecordSize;
