@@ -29,12 +29,14 @@ namespace ForeverLauncher
         const string ConfigName = "ForeverLauncher.wtf";
         const string FogLine = "SET volumeFog \"0\"";
         const int Groups = 12, RecordSize = 36, KeySize = 32, TableSize = Groups * RecordSize;
-        const int PollMs = 3000;
+        const int PollMs = 3000, Chunk = 1 << 22;
         static readonly object LogLock = new object();
 
         readonly string gameDir;
         readonly ServerEntry server;
         volatile bool stopped;
+        /// <summary>Reused by every memory search, which runs every few seconds.</summary>
+        readonly byte[] buf = new byte[Chunk], back = new byte[KeySize];
 
         /// <summary>True starts a further client even when one runs from the folder.</summary>
         public bool StartNew;
@@ -224,8 +226,6 @@ namespace ForeverLauncher
             if (h == IntPtr.Zero) throw new Win32Exception();
             try
             {
-                const int Chunk = 1 << 22;
-                byte[] buf = new byte[Chunk], back = new byte[KeySize];
                 MemoryInfo mi;
                 IntPtr done;
                 long addr = 0;
