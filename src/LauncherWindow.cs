@@ -511,7 +511,8 @@ namespace ForeverLauncher {
             titleText.Text = s != null ? s.Name : "Forever Launcher";
             serverButton.Content = (s != null ? s.Name + "  (" + s.Portal + ")" : "-") + "  ▾";
             websiteLink.Visibility = s == null || string.IsNullOrEmpty(s.Website) ? Visibility.Collapsed : Visibility.Visible;
-            updateBanner.Visibility = Visibility.Collapsed;
+            // Only the previous server's feed notice is hidden; a tracked release keeps its banner.
+            if (updateState == UpdateState.None) updateBanner.Visibility = Visibility.Collapsed;
             if (save && s != null) Settings.SaveServer(s.Name);
             if (s == null) { RenderNoServer(); return; }
             statusText.Text = Localization.Get("status.checking");
