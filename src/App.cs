@@ -27,7 +27,7 @@ namespace ForeverLauncher
         public static void Main()
         {
             var args = Environment.GetCommandLineArgs();
-            int i = Array.IndexOf(args, "--updated");
+            int i = Array.IndexOf(args, Updater.UpdatedArg);
             // args[0] is the executable path, so only a later "--updated" counts. "--updated
             // 2.4.3" gives "2.4.3"; a trailing "--updated" with no value gives the own Version.
             if (i > 0) UpdatedTo = i + 1 < args.Length ? args[i + 1] : Version;

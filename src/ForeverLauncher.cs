@@ -518,7 +518,7 @@ namespace ForeverLauncher
         public const string Repo = "JalraTo/Forever-Launcher";
         public const string ExeAsset = "Forever-Launcher.exe";
         public const string UpdatedArg = "--updated";
-        const string LatestReleaseApi = "https://api.github.com/repos/JalraTo/Forever-Launcher/releases/latest";
+        const string LatestReleaseApi = "https://api.github.com/repos/" + Repo + "/releases/latest";
 
         /// <summary>Full path of the running launcher exe.</summary>
         public static string ExePath { get { return Path.GetFullPath(Assembly.GetExecutingAssembly().Location); } }
@@ -540,7 +540,7 @@ namespace ForeverLauncher
         static WebClient Client()
         {
             var wc = new WebClient();
-            wc.Headers[HttpRequestHeader.UserAgent] = "Forever-Launcher/2.4.2";
+            wc.Headers[HttpRequestHeader.UserAgent] = "Forever-Launcher/" + App.Version;
             wc.Headers[HttpRequestHeader.Accept] = "application/vnd.github+json";
             return wc;
         }
@@ -593,7 +593,7 @@ namespace ForeverLauncher
             Version latest, current;
             return release != null
                 && Version.TryParse(release.Version, out latest)
-                && Version.TryParse("2.4.2", out current)
+                && Version.TryParse(App.Version, out current)
                 && latest > current;
         }
 

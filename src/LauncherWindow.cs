@@ -398,7 +398,7 @@ namespace ForeverLauncher {
 
             // The feed-based notice appears only while no launcher release is being tracked, so it
             // never hides an Available, Downloading or Failed banner.
-            if (updateState == UpdateState.None && StatusClient.IsNewer(s.LatestLauncher, "2.4.2")) {
+            if (updateState == UpdateState.None && StatusClient.IsNewer(s.LatestLauncher, App.Version)) {
                 updateText.Text = Localization.Get("ui.update", s.LatestLauncher);
                 if (!string.IsNullOrEmpty(s.LauncherUrl)) updateUrl = s.LauncherUrl;
                 updateBanner.Visibility = Visibility.Visible;
