@@ -4,7 +4,7 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
-using DispEx = System.Windows.Threading.DispatcherUnhandledExceptionEventArgs;
+using System.Windows.Threading;
 
 namespace ForeverLauncher
 {
@@ -62,7 +62,7 @@ namespace ForeverLauncher
                 if (Settings.LoadSoftwareRendering()) RenderOptions.ProcessRenderMode = RenderMode.SoftwareOnly;
                 // The window hides instead of closing, so the app would otherwise never shut down.
                 var app = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
-                app.DispatcherUnhandledException += delegate(object s, DispEx e)
+                app.DispatcherUnhandledException += delegate(object s, DispatcherUnhandledExceptionEventArgs e)
                 {
                     Crash(e.Exception);
                     // Marking it handled stops WPF's default crash; with explicit shutdown mode

@@ -296,7 +296,7 @@ namespace ForeverLauncher
                     "ForeverLauncher");
             }
         }
-        static string FilePath { get { return Path.Combine(Dir, "gamedir.txt"); } }
+        static string GameDirFile { get { return Path.Combine(Dir, "gamedir.txt"); } }
         static string ServerFile { get { return Path.Combine(Dir, "server.txt"); } }
 
         public static string LoadServer()
@@ -314,7 +314,7 @@ namespace ForeverLauncher
         {
             try
             {
-                string dir = File.ReadAllText(FilePath).Trim();
+                string dir = File.ReadAllText(GameDirFile).Trim();
                 // A saved folder without Wow.exe is treated as unset.
                 return File.Exists(Path.Combine(dir, "Wow.exe")) ? dir : null;
             }
@@ -325,8 +325,8 @@ namespace ForeverLauncher
         {
             try
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
-                File.WriteAllText(FilePath, dir);
+                Directory.CreateDirectory(Path.GetDirectoryName(GameDirFile));
+                File.WriteAllText(GameDirFile, dir);
             }
             catch { }
         }

@@ -23,12 +23,12 @@ namespace ForeverLauncher
             candidates.Add(Path.Combine(Path.GetDirectoryName(launcherDir) ?? launcherDir,
                 "_classic_beta_"));
             // Then the installation paths recorded in the registry.
-            foreach (var view in new[] { "SOFTWARE\\WOW6432Node\\Blizzard Entertainment\\World of Warcraft",
+            foreach (var subKey in new[] { "SOFTWARE\\WOW6432Node\\Blizzard Entertainment\\World of Warcraft",
                                          "SOFTWARE\\Blizzard Entertainment\\World of Warcraft" })
             {
                 try
                 {
-                    using (var key = Registry.LocalMachine.OpenSubKey(view))
+                    using (var key = Registry.LocalMachine.OpenSubKey(subKey))
                     {
                         if (key == null) continue;
                         foreach (var value in new[] { "InstallPath", "GamePath" })

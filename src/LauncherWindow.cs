@@ -634,8 +634,7 @@ namespace ForeverLauncher {
             if (problem != null) {
                 Step(problem);
             } else {
-                StatusMessage build12343 = Patcher.UntestedNotice(build);
-                Step(build12343 != null ? build12343 : new StatusMessage(MessageKind.Info, "ui.ready"));
+                Step(Patcher.UntestedNotice(build) ?? new StatusMessage(MessageKind.Info, "ui.ready"));
                 // The folder is saved only when it has no problem, so a bad choice is not
                 // remembered.
                 if (save) Settings.SaveGameDir(dir);
