@@ -94,7 +94,7 @@ namespace ForeverLauncher
                 && !StatusUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
                 return "\"statusUrl\" must start with https://";
             if (!string.IsNullOrEmpty(SupportHost)
-                && !System.Text.RegularExpressions.Regex.IsMatch(SupportHost, @"^[A-Za-z0-9.-]+$"))
+                && !Regex.IsMatch(SupportHost, @"^[A-Za-z0-9.-]+$"))
                 return "\"supportHost\" must be a host name (no https://, port or path)";
             // The length limit is shared with Patcher.SupportHostMaxLength.
             if (!string.IsNullOrEmpty(SupportHost)
@@ -143,8 +143,8 @@ namespace ForeverLauncher
                 object serversRaw;
                 // A root that isn't an object, or has no "servers" array, gives an empty list with
                 // no error.
-                raw = root != null && root.TryGetValue("servers", out serversRaw) && serversRaw is System.Collections.IEnumerable
-                    ? ((System.Collections.IEnumerable)serversRaw).Cast<object>().ToArray()
+                raw = root != null && root.TryGetValue("servers", out serversRaw) && serversRaw is IEnumerable
+                    ? ((IEnumerable)serversRaw).Cast<object>().ToArray()
                     : new object[0];
             }
             catch (Exception ex)
@@ -173,9 +173,9 @@ namespace ForeverLauncher
                     SupportHost = (Str(d, "supportHost") ?? "").Trim(),
                 };
                 object realms;
-                if (d.TryGetValue("realms", out realms) && realms is System.Collections.IEnumerable
+                if (d.TryGetValue("realms", out realms) && realms is IEnumerable
                     && !(realms is string))
-                    foreach (var rItem in (System.Collections.IEnumerable)realms)
+                    foreach (var rItem in (IEnumerable)realms)
                     {
                         var r = rItem as Dictionary<string, object>;
                         // Ports outside 1-65535 or non-numeric ports drop the realm silently,
@@ -470,7 +470,7 @@ namespace ForeverLauncher
                 foreach (object o in List(root, "clientBuilds"))
                 {
                     string b = o as string;
-                    if (b != null && System.Text.RegularExpressions.Regex.IsMatch(b, Patcher.ClientLine))
+                    if (b != null && Regex.IsMatch(b, Patcher.ClientLine))
                         s.ClientBuilds.Add(b);
                 }
                 // FeedVersions is replaced only when at least one build passed the pattern. A feed
@@ -491,11 +491,11 @@ namespace ForeverLauncher
             object v;
             return d.TryGetValue(k, out v) && v is bool && (bool)v;
         }
-        static System.Collections.IEnumerable List(Dictionary<string, object> d, string k)
+        static IEnumerable List(Dictionary<string, object> d, string k)
         {
             object v;
-            return d.TryGetValue(k, out v) && v is System.Collections.IEnumerable && !(v is string)
-                ? (System.Collections.IEnumerable)v : new object[0];
+            return d.TryGetValue(k, out v) && v is IEnumerable && !(v is string)
+                ? (IEnumerable)v : new object[0];
         }
 
         /// <summary>Compares dotted versions as numbers rather than as text.</summary>

@@ -345,7 +345,7 @@ namespace ForeverLauncher {
             try { s = await StatusClient.FetchAsync(target); } catch { return; }
             // The server may have been switched while the fetch was awaited; a result for the old
             // server is dropped so it cannot overwrite the new one's display.
-            if ((object)target != (object)server) return;
+            if (target != server) return;
             // A reply whose feed failed keeps the news, links and launcher fields of the last good
             // feed, so one failed feed download does not blank the news panel. The first reply, or
             // one after a failed feed, is taken as it is.
@@ -531,7 +531,7 @@ namespace ForeverLauncher {
                 MenuItem item = new MenuItem {
                     Header = s.Name + "   " + s.Portal,
                     IsCheckable = true,
-                    IsChecked = (object)s == (object)server
+                    IsChecked = s == server
                 };
                 item.Click += delegate { SelectServer(entry, true); };
                 menu.Items.Add(item);
@@ -562,7 +562,7 @@ namespace ForeverLauncher {
             }
         }
 
-        static void SetDot(System.Windows.Shapes.Shape e, Color c) { e.Fill = new SolidColorBrush(c); }
+        static void SetDot(Shape e, Color c) { e.Fill = new SolidColorBrush(c); }
 
         void FillNews(ServerStatus s) {
             newsList.Children.Clear();
@@ -581,10 +581,9 @@ namespace ForeverLauncher {
                     card.Children.Add(new TextBlock { Text = date, FontSize = 11, Foreground = (Brush)Window.FindResource("Dim") });
                 TextBlock t = new TextBlock { Text = title ?? "", FontSize = 14, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 2, 0, 0) };
                 if (!string.IsNullOrEmpty(link)) {
-                    string url = link;
-                    t.Cursor = System.Windows.Input.Cursors.Hand;
+                    t.Cursor = Cursors.Hand;
                     t.Foreground = (Brush)Window.FindResource("Gold");
-                    t.MouseLeftButtonUp += delegate { OpenUrl(url); };
+                    t.MouseLeftButtonUp += delegate { OpenUrl(link); };
                 }
                 card.Children.Add(t);
                 if (!string.IsNullOrEmpty(body))
