@@ -24,7 +24,7 @@ namespace ForeverLauncher
                 "_classic_beta_"));
             // Then the installation paths recorded in the registry.
             foreach (var subKey in new[] { "SOFTWARE\\WOW6432Node\\Blizzard Entertainment\\World of Warcraft",
-                                         "SOFTWARE\\Blizzard Entertainment\\World of Warcraft" })
+                                           "SOFTWARE\\Blizzard Entertainment\\World of Warcraft" })
             {
                 try
                 {
